@@ -214,10 +214,30 @@ public sealed class PatchClient
             total
         ));
         return new(
-            manifest.Version,
+            true,
+            final.Count > 0,
             final.Count,
-            total
+            manifest.Version,
+            final.Count > 0
+                ? $"Se actualizaron {final.Count} archivos ({total} bytes), versión {manifest.Version}."
+                : $"El cliente ya está actualizado, versión {manifest.Version}."
         );
+    }
+
+    static void Retry(Action operation)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            try
+            {
+                operation();
+                return;
+            }
+            catch (IOException) when (attempt < 25)
+            {
+                Thread.Sleep(400);
+            }
+        }
     }
 
     async Task<byte[]> ReadTinyAsync(
