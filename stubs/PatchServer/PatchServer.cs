@@ -89,7 +89,7 @@ public static class PatchServer
         }
 
         // .NET on Linux trusts the current user's Root store: clients of the same user accept this certificate.
-        var certificate = X509Certificate2.CreateFromPem(Key("localhost.pem"), Key("localhost.pem"));
+        var certificate = X509Certificate2.CreateFromPemFile(Path.Combine(AppContext.BaseDirectory, "localhost.pem"));
         using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
         {
             store.Open(OpenFlags.ReadWrite);
