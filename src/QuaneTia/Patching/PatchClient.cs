@@ -97,12 +97,11 @@ public sealed class PatchClient
             2048,
             cancel
         );
-        bool valid = RsaManifestVerifier.Verify(
+        if (!RsaManifestVerifier.Verify(
             manifestBytes,
             signature,
             _publicPem
-        );
-        if (!valid)
+        ))
             throw new CryptographicException(
                 "La firma del manifiesto es inválida."
             );
