@@ -143,16 +143,16 @@ public sealed class PatchClient
         {
             string temp = await AcquireAsync(
                 asset,
-                num =>
+                received =>
                     progress?.Report(new(
                         "Descargando actualización",
                         asset.Path,
                         (int)(
                             total == 0
                                 ? 95
-                                : Math.Min(94, (downloaded + num) * 94 / total)
+                                : Math.Min(94, (downloaded + received) * 94 / total)
                         ),
-                        downloaded + num,
+                        downloaded + received,
                         total
                     )),
                 cancel
